@@ -65,7 +65,14 @@ namespace DalreTra
 					foreach (Process p in ps)
 					{		
 						Console.WriteLine("killing " + processName + " (" + Convert.ToString(p.Id) + ")");					
-						p.Kill();
+						try
+						{
+							p.Kill();
+						}
+						catch(Exception ex)
+						{
+							Console.WriteLine(ex.ToString());
+						}
 					}
 				}
 			}
@@ -220,6 +227,7 @@ namespace DalreTra
 			if (productKey != null) 
 			{
 				ixledorInstallDirectory = (string)productKey.GetValue("");
+				productKey.Close();
 			}
 			if ((ixledorInstallDirectory == null) || (ixledorInstallDirectory.Length <= 0) ) 
 			{

@@ -19,6 +19,7 @@ namespace System.ServiceProcess
 				throw new InvalidOperationException("Service " + ServiceName + " was not found on computer '.'.");
 			}
 			string imagePath = ((string)key.GetValue("ImagePath", "")).Trim('"');
+			key.Close();
 			string processName = Path.GetFileNameWithoutExtension(imagePath.Replace('\\', '/'));
 			foreach (Process p in Process.GetProcessesByName(processName))
 			{

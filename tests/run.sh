@@ -6,11 +6,11 @@ T=$(mktemp -d); export TMPDIR=$T
 pids=(); pass=0; fail=0
 trap 'kill -9 "${pids[@]}" 2>/dev/null; rm -rf "$T"' EXIT
 
-start() { stubs/process.sh "$@" & pids+=($!); while [[ $(readlink /proc/$!/exe) != */$1 ]]; do sleep 0.1; done; }
+start() { $as sh -s "$@" < stubs/process.sh & pids+=($!); while [[ $(readlink /proc/$!/exe) != */$1 ]]; do sleep 0.1; done; }
 # running, 0 when it quit by itself, 137 when it was killed
 status() { local s; read -r _ _ s _ 2>/dev/null < /proc/$1/stat && [ "$s" != Z ] && echo running || { wait $1; echo $?; }; }
 reg() { mkdir -p $D/reg/LocalMachine/$1; echo "<values><value name=\"$2\" type=\"string\">$3</value></values>" > $D/reg/LocalMachine/$1/values.xml; }
-run() { out=$(env XDG_DATA_HOME=$D/data MONO_REGISTRY_PATH=$D/reg "ProgramFiles(x86)=$D/pf" MONO_IOMAP=all mono bin/Debug/net48/DalreTra.exe "$@" 2>&1); }
+run() { out=$($as env XDG_DATA_HOME=$D/data MONO_REGISTRY_PATH=$D/reg "ProgramFiles(x86)=$D/pf" MONO_IOMAP=all mono bin/Debug/net48/DalreTra.exe "$@" 2>&1); }
 check() { if eval "$2"; then pass=$((pass+1)); else fail=$((fail+1)); echo "FAIL: $1"; echo "$out"; fi; }
 
 D=$T/a
@@ -43,6 +43,12 @@ start IxledorService; svc=$!
 run
 check "a UI without its exit-file folder is killed at once" '[ $(status $ui) = 137 ] && [[ $out == *"Could not create exit file"* && $out != *"Waiting for Ixledor to"* ]]'
 check "the service step stops IxledorService, and its stale exit file is removed" '[ $(status $svc) = 137 ] && [[ $out != *"Asking IxledorService"* ]] && [ ! -e $D/inst/IxledorService.exit ]'
+
+D=$T/d; chmod 1777 $T
+as="setpriv --reuid=nobody --regid=nogroup --clear-groups" start IxledorService; other=$!
+start IxledorService; svc=$!
+as="setpriv --inh-caps=-kill --bounding-set=-kill" run -noui
+check "an instance that cannot be killed does not spare the next one" '[ $(status $other) = running ] && [ $(status $svc) = 137 ]'
 
 echo "$pass passed, $fail failed"
 [ $fail = 0 ]
